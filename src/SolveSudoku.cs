@@ -800,7 +800,7 @@ namespace priralor.com {
       for(int ix= 0; ix < s.Length; ix++) {
         Console.WriteLine(s[ix]);
       }
-    } else if (LineCount(fname) > 0) {
+    } else if (File.Exists(fname) && LineCount(fname) > 0) {
       Console.Error.WriteLine("\"{0}\" exists.", fname);
     } else {
       StreamWriter sw= null;
