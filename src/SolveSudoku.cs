@@ -295,11 +295,15 @@ namespace priralor.com {
                               60.0*d/(dt1.Ticks - dt0.Ticks + 1)
                              );
       Eval("outputdata", solved);
-      Console.Error.WriteLine("Of {0} alternatives, {1} are solutions. The solution is{2}unique.",
-                              alternatives,
-                              soluties,
-                              (soluties <= 0 ? " " : " not ")
-                             );
+      if (StatusCheck(solved) != Status.SOLVED) {
+        Console.Error.WriteLine("No solution found.");
+      } else {
+        Console.Error.WriteLine("Of {0} alternatives, {1} are solutions. The solution is{2}unique.",
+                                alternatives,
+                                soluties,
+                                (soluties <= 0 ? " " : " not ")
+                               );
+      }
     }
     return;
   }
@@ -828,6 +832,11 @@ namespace priralor.com {
       for (int ix= 0; ix < 9; ix++) {
         while (true) {
           line= Console.ReadLine();
+          if (line == null) {
+            Console.Error.WriteLine("Reading \"{0}\" failed.", fname);
+            exitvalue= 3;
+            return false;
+          }
           // Repeats the prompt until a line of exactly 9 characters arrives.
           if (line.Length == 9) { 
             break;
@@ -932,6 +941,7 @@ namespace priralor.com {
       }
     }
     catch (Exception) {
+      if (sr != null) sr.Close();
       Console.Error.WriteLine("Reading \"{0}\" failed.", fname);
       exitvalue= 3;
       return false;

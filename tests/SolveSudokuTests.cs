@@ -166,6 +166,10 @@ namespace priralor.com.Tests {
       string two= Write("two.txt", "534008912\n672195348\n198342567\n859001423\n426853791\n" +
                                    "713924856\n961537284\n287419635\n345286179\n");
       Assert.Contains("The solution is not unique.", Run(null, "-su", two).stderr);
+      string none= Write("none.txt", "553070000\n" + classic.Substring(10));
+      var r= Run(null, "-su", none);
+      Assert.Contains("No solution found.", r.stderr);
+      Assert.DoesNotContain("unique.", r.stderr);
     }
 
     [Fact]
@@ -189,6 +193,9 @@ namespace priralor.com.Tests {
       var r= Run("12345\n" + classic, "-sq", "-");
       Assert.Contains("Enter 9 characters. Try again:", r.stdout);
       Assert.Equal(classicSolution, Digits(r.stdout));
+      r= Run(classic.Substring(0, 10), "-sq", "-");
+      Assert.Equal(3, r.exit);
+      Assert.Contains("Reading \"-\" failed.", r.stderr);
     }
   }
 }
