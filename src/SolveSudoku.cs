@@ -109,15 +109,15 @@ namespace priralor.com {
             break;
           case "-e":
             nlines= NLINES13BLK;
-            Solve(args[1], SolveSudoku.Output.SHORTANDLONG);
+            Solve(args[1], Output.SHORTANDLONG);
             break;
           case "-el":
             nlines= NLINES13BLK;
-            Solve(args[1], SolveSudoku.Output.LIST);
+            Solve(args[1], Output.LIST);
             break;
           case "-eq":
             nlines= NLINES13BLK;
-            Solve(args[1], SolveSudoku.Output.SHORT);
+            Solve(args[1], Output.SHORT);
             break;
           case "-eu":
             nlines= NLINES13BLK;
@@ -126,23 +126,23 @@ namespace priralor.com {
           case "-ev":
             nlines= NLINES13BLK;
             verbose= true;
-            Solve(args[1], SolveSudoku.Output.SHORTANDLONG);
+            Solve(args[1], Output.SHORTANDLONG);
             break;
           case "-s":
-            Solve(args[1], SolveSudoku.Output.SHORTANDLONG);
+            Solve(args[1], Output.SHORTANDLONG);
             break;
           case "-sl":
-            Solve(args[1], SolveSudoku.Output.LIST);
+            Solve(args[1], Output.LIST);
             break;
           case "-sq":
-            Solve(args[1], SolveSudoku.Output.SHORT);
+            Solve(args[1], Output.SHORT);
             break;
           case "-su":
             Unique(args[1]);
             break;
           case "-sv":
             verbose= true;
-            Solve(args[1], SolveSudoku.Output.SHORTANDLONG);
+            Solve(args[1], Output.SHORTANDLONG);
             break;
           default:
             Console.WriteLine("Illegal option \"{0}\".", args[0]);
@@ -223,7 +223,7 @@ namespace priralor.com {
 
   private enum Output { LIST, SHORT, SHORTANDLONG };
 
-  private static void Solve(string srcfname, SolveSudoku.Output shortoutput) {
+  private static void Solve(string srcfname, Output shortoutput) {
     byte[] sud= new byte[nsud];
     if (ReadSudoku(srcfname, sud)) {
       Eval("inputdata", sud);
@@ -719,7 +719,7 @@ namespace priralor.com {
         for ( ; ix < lines[i].Length; ix++) {
           if (sud[9 * lines[i][ix] + j] == POSSIBLE) break;
         }
-        if (ix == lines[i].Length) {;
+        if (ix == lines[i].Length) {
           return Status.CONFLICTUOUS;
         }
       }
