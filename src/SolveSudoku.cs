@@ -223,7 +223,7 @@ namespace priralor.com {
 
   private enum Output { LIST, SHORT, SHORTANDLONG };
 
-  private static void Solve(string srcfname, Output shortoutput) {
+  private static void Solve(string srcfname, Output output) {
     byte[] sud= new byte[nsud];
     if (ReadSudoku(srcfname, sud)) {
       Eval("inputdata", sud);
@@ -238,13 +238,13 @@ namespace priralor.com {
                               60.0*d/(dt1.Ticks - dt0.Ticks + 1)
                              );
       Eval("outputdata", sud);
-      if (shortoutput == Output.LIST) {
+      if (output == Output.LIST) {
         WriteStrings(DisplayList(sud), "-");
       }
-      if (shortoutput == Output.SHORT) {
+      if (output == Output.SHORT) {
         WriteStrings(DisplayShort(sud), "-");
       }
-      if (shortoutput == Output.SHORTANDLONG) {
+      if (output == Output.SHORTANDLONG) {
         WriteStrings(DisplayShort(sud), "-");
         Console.WriteLine();
         WriteStrings(DisplayPossible(sud), "-");
