@@ -271,7 +271,7 @@ namespace priralor.com {
       byte[] solved= Clone(sud);
       if (RecursiveSolution(solved) == Status.SOLVED) {
         for (int ix= 0; ix < 81; ix++) {
-          if (PossibleCountInCell(sud, ix) == POSSIBLE * 9) {
+          if (PossibleCountInCell(sud, ix) == 9) {
             for (int i= 0; i < 9; i++) {
               byte[] nosud= Clone(sud);
               // Skips the digit the solution already uses in this cell, so each alternative
@@ -694,8 +694,7 @@ namespace priralor.com {
   }
 
   private static void Eval(string message, byte[] sud) {
-    // The counts serve as candidate counts: POSSIBLE (1) selects decided cells.
-    int unique	= CountEqualToPossible(sud, POSSIBLE);
+    int unique	= CountEqualToPossible(sud, 1);
     int doubles	= CountEqualToPossible(sud, 2);
     int multiples= CountMultiples(sud);
     Console.Error.WriteLine("{0} {1} unique value{2}, {3} double{4}, {5} multiple{6}. {7}.",
@@ -707,12 +706,11 @@ namespace priralor.com {
   }
 
   /// <summary>
-  /// FORBIDDEN (0) and POSSIBLE (1) double as candidate counts here. Any cell with no candidate
-  /// gives OVERDEFINED. Any digit that has no open place in some active line gives CONFLICTUOUS. 81
-  /// cells with one candidate each gives SOLVED.
+  /// Any cell with no candidate gives OVERDEFINED. Any digit that has no open place in some active
+  /// line gives CONFLICTUOUS. 81 cells with one candidate each gives SOLVED.
   /// </summary>
   private static Status StatusCheck(byte[] sud) {
-    if (CountEqualToPossible(sud, FORBIDDEN) > 0) return Status.OVERDEFINED;
+    if (CountEqualToPossible(sud, 0) > 0) return Status.OVERDEFINED;
     for (int i= 0; i < nlines; i++) {
       for (int j= 0; j < 9; j++) {
         int ix= 0;
@@ -724,7 +722,7 @@ namespace priralor.com {
         }
       }
     }
-    if (CountEqualToPossible(sud, POSSIBLE) == 81) return Status.SOLVED;
+    if (CountEqualToPossible(sud, 1) == 81) return Status.SOLVED;
     return Status.VALID; 
   }
 
