@@ -336,7 +336,7 @@ namespace priralor.com {
                SymbolDisplayString(sud, i + 8);
       // After rows 3 and 6 ix is 3 and 7, so the separators land at those indices.
       // ReadSudokuFromFile skips the same two indices.
-      if (ix == 3 || ix == 3 + 1 + 3) s[ix++]= "------|-------|------";
+      if (ix == 3 || ix == 7) s[ix++]= "------|-------|------";
     }
     return s;
   }
@@ -351,7 +351,7 @@ namespace priralor.com {
     for (int i= 0; i < 81; i+= 9) {
       if (i == 0) {
         s[ix++]= "  1     2     3       4     5     6       7     8     9";
-      } else if (i == NLINES9BLK || i == 54) {
+      } else if (i == 27 || i == 54) {
         s[ix++]= "----- ----- -----   ----- ----- -----   ----- ----- -----";
       } else {
         s[ix++]= "";
@@ -389,7 +389,7 @@ namespace priralor.com {
     for (int i= 0; i < 81; i+= 9) {
       if (i == 0) {
         s[ix++]= "  1     2     3       4     5     6       7     8     9";
-      } else if (i == NLINES9BLK || i == 54) {
+      } else if (i == 27 || i == 54) {
         s[ix++]= "----- ----- -----   --- possible  ---   ----- ----- -----";
       } else {
         s[ix++]= "";
@@ -907,7 +907,7 @@ namespace priralor.com {
           for (int ix= 0;ix < 11;ix++) {
             line= sr.ReadLine();
             // Indices 3 and 7 hold the separators written by DisplayShort.
-            if (ix == 3 || ix == 3+3+1) {
+            if (ix == 3 || ix == 7) {
               continue;
             }
             if (line.Length < 21) {
