@@ -230,9 +230,8 @@ namespace priralor.com {
       DateTime dt0= DateTime.Now;
       RecursiveSolution(sud);
       DateTime dt1= DateTime.Now;
-      // DateTime ticks are 100 ns, so 1e7 ticks make a second. The +1 keeps the rate finite when
-      // both readings are equal.
-      Double d= 10000000.0;
+      // The +1 keeps the rate finite when both readings are equal.
+      Double d= TimeSpan.TicksPerSecond;
       Console.Error.WriteLine("Recursive Solution in {0} seconds ({1:######.} per minute).",
                               (dt1.Ticks - dt0.Ticks)/d,
                               60.0*d/(dt1.Ticks - dt0.Ticks + 1)
@@ -289,7 +288,7 @@ namespace priralor.com {
       }
       DateTime dt1= DateTime.Now;
       Console.WriteLine();
-      Double d= 10000000.0;
+      Double d= TimeSpan.TicksPerSecond;
       Console.Error.WriteLine("Recursive Solution in {0} seconds ({1:######.} per minute).",
                               (dt1.Ticks - dt0.Ticks)/d,
                               60.0*d/(dt1.Ticks - dt0.Ticks + 1)
