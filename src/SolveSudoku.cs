@@ -611,7 +611,7 @@ namespace priralor.com {
   /// the snapshot is taken before the round, cells decided during a round only act in the next one.
   /// </summary>
   private static Status Elimination(byte[] sud) {
-    long change;
+    int change;
     int allchanges= 0;
     do {
       // Snapshot of the state before this round. Comparing it with sud afterwards counts the bytes
@@ -639,7 +639,7 @@ namespace priralor.com {
         }
       }
       if (change > 0) {
-        allchanges+= (int) change;
+        allchanges+= change;
         if (verbose) Console.Error.WriteLine("change={0}", change);
       }  
     } while (change > 0);
