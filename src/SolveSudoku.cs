@@ -616,16 +616,16 @@ namespace priralor.com {
     do {
       // Snapshot of the state before this round. Comparing it with sud afterwards counts the bytes
       // changed.
-      byte[] solved= Clone(sud);
+      byte[] snapshot= Clone(sud);
       for (int ix= 0; ix < 81; ix++) {
-        if (PossibleCountInCell(solved, ix) == 1) {
+        if (PossibleCountInCell(snapshot, ix) == 1) {
           for (int i= 0; i < nlines; i++) {
             if (InRowColBlk(lines[i], ix)) {
               for (int j= 0; j < lines[i].Length; j++) { 
                 // Decided cells are skipped, including the source cell itself, so a solved cell
                 // never loses its own value.
                 if (PossibleCountInCell(sud, lines[i][j]) > 1) {    
-                  Forbidden(solved,ix, sud, lines[i][j]);  
+                  Forbidden(snapshot,ix, sud, lines[i][j]);  
                 } 
               }
             }
@@ -634,7 +634,7 @@ namespace priralor.com {
       }   
       change= 0;
       for (int ix= 0; ix < nsud; ix++) {
-        if (solved[ix] != sud[ix]) {
+        if (snapshot[ix] != sud[ix]) {
           change++;
         }
       }
